@@ -433,8 +433,5 @@ static partial class Program {
         }
     }
 
-    // ================= Win32 =================
-    struct APPBARDATA { public int cbSize; public IntPtr hWnd; public uint uCallbackMessage; public uint uEdge; public RECT rc; public IntPtr lParam; }
-    delegate bool EnumProc(IntPtr h, IntPtr l);
 }
 }
