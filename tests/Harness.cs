@@ -82,11 +82,11 @@ namespace Tests
         public readonly int Port;
         public readonly Process Proc;
 
-        public App(string args = "--test", string home = null, string data = null, Dictionary<string, string> env = null)
+        public App(string args = "--test", string home = null, string data = null, Dictionary<string, string> env = null, int port = 0)
         {
             Home = home ?? Env.Temp();
             Data = data ?? Path.Combine(Home, "data");
-            Port = Env.FreePort();
+            Port = port > 0 ? port : Env.FreePort();
             Proc = Env.Start(Env.AppExe, Home, args + " --data \"" + Data + "\" --port " + Port, env);
             string tp = Path.Combine(Data, "token.txt");
             Assert.True(Env.Until(() => Get("/state?t=" + File.ReadAllText(tp).Trim()).Item1 == 200), "the app did not answer");
