@@ -16,7 +16,9 @@ namespace Tests
         {
             using (App a = new App(""))
             {
-                var names = ((ArrayList)a.J("/state")["groups"]).Cast<Dictionary<string, object>>().Select(g => (string)g["name"]);
+                // FirstRun's groups (the API answers before the window thread makes them)
+                string[] names = null;
+                Env.Until(() => (names = ((ArrayList)a.J("/state")["groups"]).Cast<Dictionary<string, object>>().Select(g => (string)g["name"]).ToArray()).Length > 0);
                 Assert.Equal(new[] { "Work", "Games", "Music", "Social", "Files", "Dock" }, names);
                 string flag = Path.Combine(a.Data, "icons.hidden");
                 Assert.True(Env.Until(() => File.Exists(flag)), "icons not hidden");

@@ -152,7 +152,7 @@ namespace DeskTiles
                     Picture(c, f); return;
                 case "POST /photo":
                     f = Pick(a("gal"), a("pf"));
-                    if (!SlotOk(a("slot")) || f == null) { Json(c, 200, Err(f == null ? "no such picture" : "bad slot")); return; }
+                    if (!SlotOk(a("slot")) || f == null) { Json(c, 200, Err(SlotOk(a("slot")) ? "no such picture" : "bad slot")); return; }
                     if (!StorePhoto(a("slot"), f)) { Json(c, 200, Err("Could not read that picture")); return; }
                     KeepCopy(f);
                     Json(c, 200, Ok()); return;
@@ -191,7 +191,7 @@ namespace DeskTiles
                     string t0, a0, al0; bool p0; double s0, d0; DateTime w0;
                     Json(c, 200, OkOr(Media.Snap(out t0, out a0, out al0, out p0, out s0, out d0, out w0) ? Media.Cmd(a("c")) : Sp.Cmd(a("c"), null)));
                     return;
-                case "GET /media/art": Picture(c, Media.Art); return;
+                case "GET /media/art": Picture(c, Media.artFile); return;
                 case "GET /spotify": Json(c, 200, Ok("on", Sp.Connected, "clientId", Sp.ClientId)); return;
                 case "POST /spotify/login":
                     string url = Sp.BeginLogin(a("id"));
@@ -285,7 +285,7 @@ namespace DeskTiles
             string t, ar, al, art = ""; bool pl; double ps, du; DateTime when;
             string src = "media";
             if (Media.Snap(out t, out ar, out al, out pl, out ps, out du, out when))
-                art = File.Exists(Media.Art) ? "/media/art?v=" + Stamp(Media.Art) : "";
+                art = File.Exists(Media.artFile) ? "/media/art?v=" + Stamp(Media.artFile) : "";
             else if (Sp.Snap(out t, out ar, out al, out art, out pl, out ps, out du, out when)) src = "spotify";
             else { src = ""; t = ar = al = art = ""; pl = false; ps = du = 0; }
             if (pl) ps += (DateTime.UtcNow - when).TotalSeconds;

@@ -14,13 +14,13 @@ namespace DeskTiles
  {
   static readonly object L=new object();
   static GlobalSystemMediaTransportControlsSessionManager mgr;
-  public static string Art="";
+  public static string artFile="";
   static string key="", title="", artist="", album="";
   static bool playing; static double pos, dur; static DateTime at=DateTime.MinValue;
 
   public static void Init(string dataDir)
   {
-   Art=Path.Combine(dataDir,"media.png");
+   artFile=Path.Combine(dataDir,"media.png");
    new Thread(Loop){IsBackground=true}.Start();
   }
 
@@ -51,9 +51,9 @@ namespace DeskTiles
    if(k!=key)
    {
     // a new track: keep its cover for GET /media/art
-    try{ File.Delete(Art); }catch{}
+    try{ File.Delete(artFile); }catch{}
     if(p.Thumbnail!=null)
-     using(var st=W(p.Thumbnail.OpenReadAsync()).AsStreamForRead()) using(var im=Image.FromStream(st)) im.Save(Art,ImageFormat.Png);
+     using(var st=W(p.Thumbnail.OpenReadAsync()).AsStreamForRead()) using(var im=Image.FromStream(st)) im.Save(artFile,ImageFormat.Png);
    }
    lock(L)
    {
