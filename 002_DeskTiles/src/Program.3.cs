@@ -432,6 +432,5 @@ static partial class Program {
             Close();
         }
     }
-
 }
 }
