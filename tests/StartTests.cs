@@ -45,7 +45,9 @@ namespace Tests
             };
             Assert.True(Env.Until(() => call("GET") == 200), "nothing answers on 48521");
             Assert.Equal(200, call("POST"));
-            Assert.True(Env.Until(() => { try { call("GET"); return false; } catch (WebException) { return true; } }), "still running");
+            // the port closes with the process
+            Assert.True(Env.Until(() => { try { new System.Net.Sockets.TcpClient("127.0.0.1", 48521).Close(); return false; }
+                                          catch (System.Net.Sockets.SocketException) { return true; } }), "still running");
         }
     }
 }
