@@ -13,7 +13,7 @@ namespace Tests
             Directory.CreateDirectory(Path.Combine(home, "Desktop"));
             File.WriteAllText(Path.Combine(home, "Desktop", "notes.txt"), "x");
             string png = Path.Combine(home, "launcher.png");
-            Env.Run(Env.AppExe, home, "--data \"" + Path.Combine(home, "data") + "\" --shot \"" + png + "\" --test note --files");
+            Assert.Equal(0, Env.Run(Env.AppExe, home, "--data \"" + Path.Combine(home, "data") + "\" --shot \"" + png + "\" --test note --files"));
             Assert.Equal(new System.Drawing.Size(440, 452), Pictures.Size(File.ReadAllBytes(png)));
         }
     }

@@ -142,3 +142,38 @@ int EndPaint(H h, const void *ps)
     pending = 0;
     return 1;
 }
+
+/*
+ * The Windows search index (the launcher's files mode) is reached through OleDb, which Mono lacks: the
+ * OleDbConnection constructor throws inside the caller's try, as a missing index would on Windows, but
+ * Mono's half-made connection then throws again from its finalizer, which would end the process. So the
+ * stand-in host drops that finalizer: it watches allocations (Mono's profiler API) and, once the
+ * connection is registered for finalization (by the thread's next allocation), calls GC.SuppressFinalize.
+ */
+static void *suppressFinalize;
+static __thread uint32_t oleDb;   /* GC handle of a connection just made on this thread */
+static void onAlloc(void *prof, void *obj)
+{
+    (void)prof;
+    if (oleDb) {
+        uint32_t h = oleDb;
+        void *args[] = { ((Fn)sym("mono_gchandle_get_target"))(h) }, *exc = NULL;
+        oleDb = 0;
+        ((Fn)sym("mono_runtime_invoke"))(suppressFinalize, NULL, args, &exc);
+        ((Fn)sym("mono_gchandle_free"))(h);
+    }
+    void *cls = ((Fn)sym("mono_object_get_class"))(obj);
+    if (strcmp(((const char *(*)(void *))sym("mono_class_get_name"))(cls), "OleDbConnection") != 0) return;
+    if (!suppressFinalize) {
+        void *gc = ((Fn)sym("mono_class_from_name"))(((Fn)sym("mono_get_corlib"))(), "System", "GC");
+        suppressFinalize = ((Fn)sym("mono_class_get_method_from_name"))(gc, "SuppressFinalize", 1);
+    }
+    oleDb = (uint32_t)(uintptr_t)((Fn)sym("mono_gchandle_new"))(obj, 0);
+}
+__attribute__((constructor)) static void watchAllocations(void)
+{
+    if (!sym("mono_profiler_create")) return;   /* not a Mono process */
+    void *p = ((Fn)sym("mono_profiler_create"))(NULL);
+    ((Fn)sym("mono_profiler_enable_allocations"))();
+    ((void (*)(void *, void *))sym("mono_profiler_set_gc_allocation_callback"))(p, (void *)onAlloc);
+}
