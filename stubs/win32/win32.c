@@ -109,19 +109,22 @@ int DwmSetWindowAttribute(H h, int a, const void *v, int n) { (void)h; (void)a; 
 #include <dlfcn.h>
 typedef void *(*Fn)();
 static void *sym(const char *n) { return dlsym(RTLD_DEFAULT, n); }
-static void *paintMethod(const char *name, int argc)
+static void *lookUp(const char *name, int argc)
 {
     void *img = ((Fn)sym("mono_image_loaded"))("System.Windows.Forms");
     void *cls = img ? ((Fn)sym("mono_class_from_name"))(img, "System.Windows.Forms", "XplatUI") : NULL;
     return cls ? ((Fn)sym("mono_class_get_method_from_name"))(cls, name, argc) : NULL;
 }
+/* looked up once, on the first paint */
+static void *paintStart, *paintEnd;
+static void *paintMethod(void **cache, const char *name, int argc) { return *cache ? *cache : (*cache = lookUp(name, argc)); }
 typedef struct { int32_t msg; H hwnd, lParam, wParam, result; } Message;
 static uint32_t pending;   /* GC handle of the PaintEventArgs between BeginPaint and EndPaint */
 H BeginPaint(H h, void *ps)
 {
     Message m = { 15, h, 0, 0, 0 };
     uint8_t client = 1;
-    void *args[] = { &m, &h, &client }, *exc = NULL, *start = paintMethod("PaintEventStart", 3);
+    void *args[] = { &m, &h, &client }, *exc = NULL, *start = paintMethod(&paintStart, "PaintEventStart", 3);
     (void)ps;
     if (!start) return 0;
     void *pe = ((Fn)sym("mono_runtime_invoke"))(start, NULL, args, &exc);
@@ -132,7 +135,7 @@ int EndPaint(H h, const void *ps)
 {
     Message m = { 15, h, 0, 0, 0 };
     uint8_t client = 1;
-    void *end = paintMethod("PaintEventEnd", 4), *exc = NULL;
+    void *end = paintMethod(&paintEnd, "PaintEventEnd", 4), *exc = NULL;
     (void)ps;
     if (!pending || !end) return 1;
     void *pe = ((Fn)sym("mono_gchandle_get_target"))(pending);
@@ -151,6 +154,8 @@ int EndPaint(H h, const void *ps)
  * connection is registered for finalization (by the thread's next allocation), calls GC.SuppressFinalize.
  */
 static void *suppressFinalize;
+static Fn classOf;                       /* resolved once: onAlloc runs on every allocation */
+static const char *(*className)(void *);
 static __thread uint32_t oleDb;   /* GC handle of a connection just made on this thread */
 static void onAlloc(void *prof, void *obj)
 {
@@ -162,8 +167,7 @@ static void onAlloc(void *prof, void *obj)
         ((Fn)sym("mono_runtime_invoke"))(suppressFinalize, NULL, args, &exc);
         ((Fn)sym("mono_gchandle_free"))(h);
     }
-    void *cls = ((Fn)sym("mono_object_get_class"))(obj);
-    if (strcmp(((const char *(*)(void *))sym("mono_class_get_name"))(cls), "OleDbConnection") != 0) return;
+    if (strcmp(className(classOf(obj)), "OleDbConnection") != 0) return;
     if (!suppressFinalize) {
         void *gc = ((Fn)sym("mono_class_from_name"))(((Fn)sym("mono_get_corlib"))(), "System", "GC");
         suppressFinalize = ((Fn)sym("mono_class_get_method_from_name"))(gc, "SuppressFinalize", 1);
@@ -173,6 +177,8 @@ static void onAlloc(void *prof, void *obj)
 __attribute__((constructor)) static void watchAllocations(void)
 {
     if (!sym("mono_profiler_create")) return;   /* not a Mono process */
+    classOf = (Fn)sym("mono_object_get_class");
+    className = (const char *(*)(void *))sym("mono_class_get_name");
     void *p = ((Fn)sym("mono_profiler_create"))(NULL);
     ((Fn)sym("mono_profiler_enable_allocations"))();
     ((void (*)(void *, void *))sym("mono_profiler_set_gc_allocation_callback"))(p, (void *)onAlloc);
