@@ -142,7 +142,7 @@ namespace LanveniaSetup
                 Thread.Sleep(1500);
             }
             catch { }
-            // Kills only processes named Lanvenia whose executable path starts with dir, waiting
+            // Kills only processes named Lanvenia whose executable lies inside dir, waiting
             // up to 5 s each. Copies running from elsewhere are left alone, and processes whose
             // MainModule cannot be read are skipped.
             foreach (Process p in Process.GetProcessesByName(App))
@@ -150,7 +150,7 @@ namespace LanveniaSetup
                 try
                 {
                     string path = p.MainModule.FileName;
-                    if (path.StartsWith(dir, StringComparison.OrdinalIgnoreCase))
+                    if (path.StartsWith(dir.TrimEnd('\\') + "\\", StringComparison.OrdinalIgnoreCase))
                     {
                         p.Kill();
                         p.WaitForExit(5000);

@@ -103,7 +103,7 @@ namespace DeskTiles
                 if (dl != null && Directory.Exists(dl))
                 {
                     Item dt = new Item(); dt.id = NewId("i"); dt.name = "Downloads"; dt.path = dl; dt.src = dl;
-                    docs.items.Insert(2, dt);   // после Документов
+                    docs.items.Insert(Math.Min(2, docs.items.Count), dt);   // после Документов
                 }
                 cfg.groups.Add(docs);
 

@@ -62,12 +62,12 @@ static partial class Program {
             } else {
                 all = Collect();
             }
-            tb.TextChanged += delegate { Filter(); };
             if (files) {
                 idxT = new System.Windows.Forms.Timer(); idxT.Interval = 300;
                 idxT.Tick += delegate { idxT.Stop(); RunIndex(tb.Text.Trim()); };
                 tb.TextChanged += delegate { idxT.Stop(); idx = new List<Entry>(); if (tb.Text.Trim().Length >= 2) idxT.Start(); };
             }
+            tb.TextChanged += delegate { Filter(); };   // after idx is cleared, so old index hits go
             tb.KeyDown += OnKey;
             lb.DrawItem += Draw;
             lb.MouseMove += delegate(object s, MouseEventArgs me) {
@@ -110,6 +110,8 @@ static partial class Program {
             if (current == this) current = null;
             anim.Stop();
             foreach (Entry en in all) if (en.icon != null) en.icon.Dispose();
+            if (apps != null) foreach (Entry en in apps) if (en.icon != null) en.icon.Dispose();
+            foreach (Entry en in idx) if (en.icon != null) en.icon.Dispose();
             base.OnFormClosed(e);
         }
 
@@ -227,7 +229,8 @@ static partial class Program {
             stack.Push(root);
             while (stack.Count > 0 && found.Count < 40000) {
                 string dir = stack.Pop();
-                string rel = dir.Length > desk.Length ? dir.Substring(desk.Length).TrimStart('\\') : dir;
+                string rel = dir.Length > desk.Length && dir.StartsWith(desk, StringComparison.OrdinalIgnoreCase)
+                    ? dir.Substring(desk.Length).TrimStart('\\') : dir;
                 try {
                     foreach (string d in Directory.GetDirectories(dir)) {
                         stack.Push(d);
@@ -275,7 +278,7 @@ static partial class Program {
 
         static List<Entry> IndexSearch(string q) {
             List<Entry> list = new List<Entry>();
-            string esc = q.Replace("'", "''").Replace("%", "").Replace("[", "").Replace("]", "").Replace("_", " ");
+            string esc = q.Replace("'", "''").Replace("%", "").Replace("[", "").Replace("]", "").Replace("_", "[_]");
             if (esc.Trim().Length < 2) return list;
             string home = Environment.GetFolderPath(Environment.SpecialFolder.UserProfile);
             try {

@@ -124,9 +124,12 @@ namespace DeskTiles
    catch(Exception ex){ return ex.Message; }
   }
 
+  static readonly object R=new object();   // one refresh at a time: a second one with the same refresh token is refused
   static bool EnsureToken()
   {
    string rt, cid;
+   lock(R)
+   {
    lock(L)
    {
     if(access.Length>0 && DateTime.UtcNow<accessExp) return true;
@@ -136,6 +139,7 @@ namespace DeskTiles
    string r=TokenRequest("grant_type=refresh_token&refresh_token="+Uri.EscapeDataString(rt)+"&client_id="+Uri.EscapeDataString(cid));
    if(r!=null) err=r;
    return r==null;
+   }
   }
 
   // Returns the HTTP status (0 = could not reach Spotify) and the response body.

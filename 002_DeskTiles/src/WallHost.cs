@@ -190,11 +190,12 @@ namespace DeskTiles {
     }
 
     public void Mouse(int msg, int x, int y, int data) {
-      if (msg == 0x0201) lDown = true; else if (msg == 0x0202) lDown = false;
-      if (msg == 0x0204) rDown = true; else if (msg == 0x0205) rDown = false;
       POINT pt = new POINT { x = x, y = y };
       bool pressed = msg == 0x0201 || msg == 0x0204;
       if (pressed && !OverDesktop(pt)) return;
+      if ((msg == 0x0202 && !lDown) || (msg == 0x0205 && !rDown)) return;   // pressed elsewhere
+      if (msg == 0x0201) lDown = true; else if (msg == 0x0202) lDown = false;
+      if (msg == 0x0204) rDown = true; else if (msg == 0x0205) rDown = false;
       if (msg == 0x0200 && !lDown && !OverDesktop(pt)) return;
       IntPtr r = Render();
       if (r == IntPtr.Zero) return;
