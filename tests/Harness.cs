@@ -72,6 +72,13 @@ namespace Tests
             return false;
         }
 
+        // a key under CurrentVersion in the Mono registry of that HOME, read as its file; "" when absent
+        public static string Reg(string home, string key)
+        {
+            string f = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", key, "values.xml");
+            return File.Exists(f) ? File.ReadAllText(f) : "";
+        }
+
         public static Dictionary<string, object> Json(string s) { return new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(s); }
     }
 

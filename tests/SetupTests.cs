@@ -8,12 +8,6 @@ namespace Tests
     // LanveniaSetup.exe, each run with a HOME of its own; the Mono registry of that HOME is read as files.
     public class SetupTests
     {
-        static string Reg(string home, string key)
-        {
-            string f = Path.Combine(home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", key, "values.xml");
-            return File.Exists(f) ? File.ReadAllText(f) : "";
-        }
-
         // a HOME where the WebView2 runtime is registered (stubs/webview2)
         static string Home()
         {
@@ -49,15 +43,15 @@ namespace Tests
             Assert.Equal(0, Setup(home, "/S /d=" + dir + " /nostart /noshortcuts"));
             Assert.Contains("installed to " + dir, File.ReadAllText(Path.Combine(dir, "install.log")));
             Assert.True(File.Exists(Path.Combine(dir, "Uninstall Lanvenia.exe")));
-            Assert.Contains("name=\"Lanvenia\"", Reg(home, "run"));
-            string un = Reg(home, Path.Combine("uninstall", "lanvenia"));
+            Assert.Contains("name=\"Lanvenia\"", Env.Reg(home, "run"));
+            string un = Env.Reg(home, Path.Combine("uninstall", "lanvenia"));
             foreach (string v in new[] { "DisplayName", "DisplayVersion", "UninstallString", "QuietUninstallString", "EstimatedSize" })
                 Assert.Contains("name=\"" + v + "\"", un);
             Assert.Contains("/uninstall /S", un);
 
             Assert.Equal(0, Setup(home, "/uninstall /S /d=" + dir));
-            Assert.DoesNotContain("Lanvenia", Reg(home, "run"));
-            Assert.Equal("", Reg(home, Path.Combine("uninstall", "lanvenia")));
+            Assert.DoesNotContain("Lanvenia", Env.Reg(home, "run"));
+            Assert.Equal("", Env.Reg(home, Path.Combine("uninstall", "lanvenia")));
             Assert.True(Env.Until(() => !Directory.Exists(dir)), "the folder is still there");
         }
 
@@ -66,8 +60,8 @@ namespace Tests
         {
             string home = Home(), dir = Path.Combine(home, "Tools");
             Assert.Equal(0, Setup(home, "/S /d=" + dir + " /nostart /noshortcuts /noreg"));
-            Assert.Equal("", Reg(home, "run"));
-            Assert.Equal("", Reg(home, Path.Combine("uninstall", "lanvenia")));
+            Assert.Equal("", Env.Reg(home, "run"));
+            Assert.Equal("", Env.Reg(home, Path.Combine("uninstall", "lanvenia")));
             Assert.Equal(0, Setup(home, "/uninstall /S /d=" + dir));
             Thread.Sleep(3000);
             Assert.True(File.Exists(Path.Combine(dir, "install.log")));

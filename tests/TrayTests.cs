@@ -54,12 +54,11 @@ namespace Tests
             {
                 try
                 {
-                    string run = Path.Combine(a.Home, ".mono", "registry", "CurrentUser", "software", "microsoft", "windows", "currentversion", "run", "values.xml");
                     Click(OpenMenu(), 4);
-                    Assert.True(Env.Until(() => File.ReadAllText(run).Contains("name=\"Lanvenia\"")), "no Run value");
-                    Assert.Contains("Lanvenia.exe", File.ReadAllText(run));
+                    Assert.True(Env.Until(() => Env.Reg(a.Home, "run").Contains("name=\"Lanvenia\"")), "no Run value");
+                    Assert.Contains("Lanvenia.exe", Env.Reg(a.Home, "run"));
                     Click(OpenMenu(), 4);
-                    Assert.True(Env.Until(() => !File.ReadAllText(run).Contains("Lanvenia")), "Run value left");
+                    Assert.True(Env.Until(() => !Env.Reg(a.Home, "run").Contains("Lanvenia")), "Run value left");
                     Assert.True(a.Quit());
                 }
                 finally { tray.Kill(); }
