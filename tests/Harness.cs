@@ -18,8 +18,8 @@ namespace Tests
     static class Env
     {
         public static readonly string Root = FindRoot();
-        public static readonly string AppExe = Path.Combine(Root, "002_DeskTiles", "bin", "Debug", "Lanvenia.exe");
-        public static readonly string SetupExe = Path.Combine(Root, "001_LanveniaSetup", "bin", "Debug", "LanveniaSetup.exe");
+        public static readonly string AppExe = Path.Combine(Root, "DeskTiles", "bin", "Debug", "Lanvenia.exe");
+        public static readonly string SetupExe = Path.Combine(Root, "LanveniaSetup", "bin", "Debug", "LanveniaSetup.exe");
 
         static string FindRoot()
         {

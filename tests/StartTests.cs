@@ -22,7 +22,7 @@ namespace Tests
                 Assert.Equal(new[] { "Work", "Games", "Music", "Social", "Files", "Dock" }, names);
                 string flag = Path.Combine(a.Data, "icons.hidden");
                 Assert.True(Env.Until(() => File.Exists(flag)), "icons not hidden");
-                Assert.True(File.Exists(Path.Combine(Env.Root, "002_DeskTiles", "bin", "Debug", "wallpaper", "desktiles.pair.js")));
+                Assert.True(File.Exists(Path.Combine(Env.Root, "DeskTiles", "bin", "Debug", "wallpaper", "desktiles.pair.js")));
                 Assert.Equal(false, a.J("/host")["ready"]);   // WebView2's runtime is not here
                 Assert.Equal(true, a.P("/launcher?x=40&y=60&files=1")["ok"]);
                 Assert.Equal(true, a.P("/esc?on=1")["ok"]);
