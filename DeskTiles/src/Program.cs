@@ -60,6 +60,12 @@ namespace DeskTiles
         static string tbFlagPath;
         static bool tbHiddenByUs, tilesOn;
         static Form sink;
+        static float F = 1;                     // DPI factor, set by Main
+        static readonly object L = new object();
+        delegate IntPtr LLProc(int n, IntPtr w, IntPtr l);
+        static IntPtr kbHook = IntPtr.Zero;
+        static DateTime lastAlive = DateTime.MinValue, lastWeClose = DateTime.MinValue;
+        static List<string> gal = new List<string>(), pfl = new List<string>();
 
         [DllImport("shell32.dll", CharSet = CharSet.Unicode, PreserveSig = false)]
         static extern void SHCreateItemFromParsingName([MarshalAs(UnmanagedType.LPWStr)] string path, IntPtr pbc, [MarshalAs(UnmanagedType.LPStruct)] Guid riid, [MarshalAs(UnmanagedType.Interface)] out IShellItemImageFactory ppv);

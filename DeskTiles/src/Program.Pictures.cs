@@ -1,24 +1,14 @@
 using System;
-using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.InteropServices;
-using System.Windows.Forms;
-using Microsoft.Win32;
 
 namespace DeskTiles
 {
     internal static partial class Program
     {
-        static float F = 1;                     // DPI factor, set by Main
-        static readonly object L = new object();
-        delegate IntPtr LLProc(int n, IntPtr w, IntPtr l);
-        static IntPtr kbHook = IntPtr.Zero;
-        static DateTime lastAlive = DateTime.MinValue, lastWeClose = DateTime.MinValue;
-        static List<string> gal = new List<string>(), pfl = new List<string>();
-
         [ComImport, Guid("bcc18b79-ba16-442f-80c4-8a59c30c463b"), InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
         interface IShellItemImageFactory { [PreserveSig] int GetImage(SIZE size, int flags, out IntPtr hbm); }
         [StructLayout(LayoutKind.Sequential)] struct SIZE { public int cx, cy; }
@@ -74,45 +64,6 @@ namespace DeskTiles
             try { using (Image im = Image.FromFile(src)) s = im.Size; } catch { return false; }
             double k = Math.Min(1, (double)max / Math.Max(s.Width, s.Height));
             return SaveCover(src, dest, Math.Max(1, (int)Math.Round(s.Width * k)), Math.Max(1, (int)Math.Round(s.Height * k)));
-        }
-
-        // ---------- tray ----------
-
-        static void BuildTray()
-        {
-            tray = new NotifyIcon();
-            try { tray.Icon = Icon.ExtractAssociatedIcon(Application.ExecutablePath); } catch { tray.Icon = SystemIcons.Application; }
-            tray.Text = "Lanvenia";
-            ToolStripMenuItem show = new ToolStripMenuItem("Show desktop icons", null, delegate { userShow = !userShow; });
-            ToolStripMenuItem hideIc = new ToolStripMenuItem("Hide icons with the tiles", null, delegate { lock (L) { cfg.hideIcons = !cfg.hideIcons; Save(); } });
-            ToolStripMenuItem hideTb = new ToolStripMenuItem("Hide the taskbar with the tiles", null, delegate { lock (L) { cfg.hideTaskbar = !cfg.hideTaskbar; Save(); } });
-            ToolStripMenuItem off = new ToolStripMenuItem("Tiles off", null, delegate { wallOff = !wallOff; });
-            ToolStripMenuItem run = new ToolStripMenuItem("Start with Windows", null, delegate {
-                using (RegistryKey k = Registry.CurrentUser.CreateSubKey(RunKey))
-                    if (RunOn()) k.DeleteValue(Brand.App, false); else k.SetValue(Brand.App, "\"" + Application.ExecutablePath + "\"");
-            });
-            ContextMenuStrip m = new ContextMenuStrip();
-            m.Items.AddRange(new ToolStripItem[] { show, hideIc, hideTb, off, run, new ToolStripSeparator(),
-                new ToolStripMenuItem("Reload wallpaper", null, delegate { if (WallHost.Current != null) WallHost.Current.Reload(); }),
-                new ToolStripMenuItem("Quit", null, delegate { Quit(); }) });
-            m.Opening += delegate {
-                show.Checked = userShow; off.Checked = wallOff; run.Checked = RunOn();
-                lock (L) { hideIc.Checked = cfg.hideIcons; hideTb.Checked = cfg.hideTaskbar; }
-            };
-            tray.ContextMenuStrip = m;
-            tray.Visible = true;
-        }
-
-        static bool RunOn()
-        {
-            using (RegistryKey k = Registry.CurrentUser.OpenSubKey(RunKey)) return k != null && k.GetValue(Brand.App) != null;
-        }
-
-        // ApplicationExit restores icons and taskbar
-        static void Quit()
-        {
-            if (tray != null) tray.Visible = false;
-            Application.Exit();
         }
     }
 }
