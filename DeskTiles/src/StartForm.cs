@@ -2,14 +2,11 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.Windows.Forms;
-using System.Runtime.InteropServices;
 using System.Diagnostics;
 using System.IO;
-using System.Web;
 using System.Web.Script.Serialization;
 using System.Drawing.Drawing2D;
 using System.Threading;
-using Microsoft.VisualBasic.FileIO;
 
 namespace DeskTiles {
 

@@ -8,7 +8,6 @@
  * silent install writes that log into dir at the end.
  */
 using System;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
