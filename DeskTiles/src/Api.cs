@@ -13,7 +13,7 @@ namespace DeskTiles
 {
     internal static partial class Program
     {
-        // the local API of the wallpaper page and the setup (shared/API.md)
+        // the local API of the wallpaper page and the setup
         static void Handle(HttpListenerContext c)
         {
             HttpListenerRequest q = c.Request;
@@ -187,8 +187,7 @@ namespace DeskTiles
                     Json(c, 200, Ok()); return;
                 case "GET /media": Json(c, 200, MediaJson()); return;
                 case "POST /media/cmd":
-                    string t0, a0, al0; bool p0; double s0, d0; DateTime w0;
-                    Json(c, 200, OkOr(Media.Snap(out t0, out a0, out al0, out p0, out s0, out d0, out w0) ? Media.Cmd(a("c")) : Sp.Cmd(a("c"), null)));
+                    Json(c, 200, OkOr(Media.Snap(out _, out _, out _, out _, out _, out _, out _) ? Media.Cmd(a("c")) : Sp.Cmd(a("c"), null)));
                     return;
                 case "GET /media/art": Picture(c, Media.artFile); return;
                 case "GET /spotify": Json(c, 200, Ok("on", Sp.Connected, "clientId", Sp.ClientId)); return;

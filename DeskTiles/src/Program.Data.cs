@@ -460,7 +460,7 @@ namespace DeskTiles
             {
                 HttpListenerContext c;
                 try { c = listener.GetContext(); } catch { break; }
-                ThreadPool.QueueUserWorkItem(param0 =>
+                ThreadPool.QueueUserWorkItem(_ =>
                 {
                     try { Handle(c); }
                     catch (Exception ex) { try { Json(c, 500, Err(ex.Message)); } catch { } }

@@ -19,9 +19,9 @@ namespace DeskTiles
         [DllImport("user32.dll")] static extern bool IsWindowVisible(IntPtr h);
         delegate bool EnumProc(IntPtr h, IntPtr l);
         [DllImport("user32.dll")] static extern bool EnumWindows(EnumProc cb, IntPtr l);
-        const uint WM = 0x0111;
+        const uint WM_COMMAND = 0x0111;
         [DllImport("user32.dll")] static extern IntPtr SendMessage(IntPtr h, uint msg, IntPtr w, IntPtr l);
-        [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr h, out WRECT r);
+        [DllImport("user32.dll")] static extern bool GetWindowRect(IntPtr h, out RECT r);
         [DllImport("user32.dll")] static extern bool IsZoomed(IntPtr h);
         [DllImport("user32.dll")] static extern bool IsIconic(IntPtr h);
         [DllImport("shell32.dll")] static extern IntPtr SHAppBarMessage(uint msg, ref APPBARDATA data);
@@ -35,8 +35,6 @@ namespace DeskTiles
         [DllImport("user32.dll")] static extern IntPtr CallNextHookEx(IntPtr h, int n, IntPtr w, IntPtr l);
         [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] static extern IntPtr GetModuleHandle(string name);
         [DllImport("shell32.dll")] static extern int SHGetKnownFolderPath([MarshalAs(UnmanagedType.LPStruct)] Guid id, uint flags, IntPtr token, out IntPtr path);
-
-        [StructLayout(LayoutKind.Sequential)] struct WRECT { public int L, T, R, B; }
 
         public static int S(int v) { return (int)Math.Round(v * F); }
         static string dataDir, cfgPath, token;
@@ -98,7 +96,7 @@ namespace DeskTiles
                 }
                 cfg.ownWallpaper = true;   // release build owns its surface
             }
-            port = port > 0 ? port : (cfg.port > 0 ? cfg.port : 48521);
+            port = port > 0 ? port : (cfg.port > 0 ? cfg.port : Brand.Port);
             flagPath = Path.Combine(dataDir, "icons.hidden");
             tbFlagPath = Path.Combine(dataDir, "taskbar.hidden");
             if (shotFormat != null) { Application.EnableVisualStyles(); StartForm.Shot(shotFormat, testPick ?? "", Array.IndexOf(args, "--files") >= 0); return; }
@@ -155,7 +153,7 @@ namespace DeskTiles
                 try { StopWallpaper(); } catch { }
             }
             string wp;
-        lock (L) wp = cfg.wallpaperDirs.Count > 0 ? cfg.wallpaperDirs[0] : null;
+            lock (L) wp = cfg.wallpaperDirs.Count > 0 ? cfg.wallpaperDirs[0] : null;
             if (wp == null || !File.Exists(Path.Combine(wp, "index.html")))
             {
                 MessageBox.Show("Wallpaper page not found.", "Lanvenia");
@@ -195,11 +193,11 @@ namespace DeskTiles
             string cls = cb.ToString();
             if (cls == "Progman" || cls == "WorkerW" || cls == "Shell_TrayWnd" || cls == "Shell_SecondaryTrayWnd"
                 || cls == "Windows.UI.Core.CoreWindow" || cls == "XamlExplorerHostIslandWindow") return false; // desktop / shell
-            WRECT r;
+            RECT r;
             if (!GetWindowRect(fg, out r)) return false;
             Rectangle scr = Screen.PrimaryScreen.Bounds;
-            bool over = r.L < scr.Right && r.R > scr.Left && r.T < scr.Bottom && r.B > scr.Top;
-            bool covers = r.L <= scr.Left && r.T <= scr.Top && r.R >= scr.Right && r.B >= scr.Bottom;
+            bool over = r.l < scr.Right && r.r > scr.Left && r.t < scr.Bottom && r.b > scr.Top;
+            bool covers = r.l <= scr.Left && r.t <= scr.Top && r.r >= scr.Right && r.b >= scr.Bottom;
             return over && (covers || IsZoomed(fg));
         }
 
@@ -258,7 +256,7 @@ namespace DeskTiles
             IntPtr lv = IconList();
             if (lv == IntPtr.Zero || IconsVisible() == show) return;
             // the desktop's own toggle command 0x7402
-            SendMessage(dv, WM, new IntPtr(29698), IntPtr.Zero);
+            SendMessage(dv, WM_COMMAND, new IntPtr(0x7402), IntPtr.Zero);
         }
 
         static bool Running(params string[] names)
@@ -311,7 +309,6 @@ namespace DeskTiles
 
         static LLProc kbProc;
         static int escCount = 0;
-        static Process clipProc;
         static void SetEscHook(bool on)
         {
             if (on && kbHook == IntPtr.Zero) { kbProc = KbHook; kbHook = SetWindowsHookEx(13, kbProc, GetModuleHandle(null), 0); }
@@ -385,7 +382,7 @@ namespace DeskTiles
         {
             APPBARDATA ab = new APPBARDATA();
             ab.cbSize = Marshal.SizeOf(typeof(APPBARDATA));
-            return (((IntPtr)SHAppBarMessage(4, ref ab)).ToInt64() & 1) != 0;
+            return (SHAppBarMessage(4, ref ab).ToInt64() & 1) != 0;
         }
         [DllImport("user32.dll", CharSet = CharSet.Unicode)] static extern bool SetForegroundWindow(IntPtr hWnd);
 
@@ -430,7 +427,7 @@ namespace DeskTiles
                     {
                         foreach (string sub in Directory.GetDirectories(dir))
                         {
-                            try { if ((File.GetAttributes(sub) & System.IO.FileAttributes.ReparsePoint) == 0) stack.Push(sub); } catch { }
+                            try { if ((File.GetAttributes(sub) & FileAttributes.ReparsePoint) == 0) stack.Push(sub); } catch { }
                         }
                     }
                     catch { }

@@ -392,7 +392,7 @@ static partial class Program {
             int box = S(28), pad = S(10);
             Image ic = en.icon;
             if (ic != null) {
-                e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                e.Graphics.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 try {
                     double sc = Math.Min((double)box / ic.Width, (double)box / ic.Height);
                     int w = Math.Max(1, (int)(ic.Width * sc)), h = Math.Max(1, (int)(ic.Height * sc));

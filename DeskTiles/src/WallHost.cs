@@ -107,11 +107,11 @@ namespace DeskTiles {
     // keeps all its state, so there is nothing to reload on the way back.
     public bool Paused { get; private set; }
 
-    public async void Shot(string file, System.Action<bool> done) {
+    public async void Shot(string file, Action<bool> done) {
       try { using (var fs = File.Create(file)) await wv.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, fs); done(true); }
       catch (Exception e) { Log("shot failed: " + e.Message); done(false); }
     }
-    public async void Eval(string js, System.Action<string> done) {
+    public async void Eval(string js, Action<string> done) {
       try { string r = await wv.CoreWebView2.ExecuteScriptAsync(js); done(r); }
       catch (Exception e) { done("\"error: " + e.Message.Replace("\"", "'") + "\""); }
     }
