@@ -246,8 +246,7 @@ namespace LanveniaSetup
                     k.SetValue("QuietUninstallString", "\"" + un + "\" /uninstall /S");
                     k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                     k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
-                    // The size is counted after extraction, in KB. For example, 5,242,880 bytes /
-                    // 1024 gives 5120.
+                    // The size is counted after extraction, in KB.
                     k.SetValue("EstimatedSize", (int)(DirSize(dir) / 1024), RegistryValueKind.DWord);
                     k.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
                     k.SetValue("URLInfoAbout", "https://lanvenia.example");
