@@ -41,7 +41,7 @@ namespace DeskTiles
         static int port;
         const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
         static bool testMode, hostMode, noAttach, wallOff;
-        static string testPick;
+        static string testQuery;
         static Config cfg;
         static Form host;
         static NotifyIcon tray;
@@ -69,16 +69,16 @@ namespace DeskTiles
                   using (Graphics g = Graphics.FromHwnd(IntPtr.Zero)) F = g.DpiX / 96f; }
             catch { }
             dataDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Lanvenia");
-            bool startAll = false; string shotFormat = null;
+            bool startAll = false; string shotFile = null;
             for (int i = 0; i < args.Length; i++)
             {
                 if (args[i] == "--data" && i + 1 < args.Length) dataDir = args[++i];
                 else if (args[i] == "--port" && i + 1 < args.Length) int.TryParse(args[++i], out port);
-                else if (args[i] == "--test") { testMode = true; if (i + 1 < args.Length && !args[i + 1].StartsWith("--")) testPick = args[++i]; }
+                else if (args[i] == "--test") { testMode = true; if (i + 1 < args.Length && !args[i + 1].StartsWith("--")) testQuery = args[++i]; }
                 else if (args[i] == "--start") startAll = true;
                 else if (args[i] == "--host") hostMode = true;
                 else if (args[i] == "--noattach") noAttach = true;
-                else if (args[i] == "--shot" && i + 1 < args.Length) shotFormat = args[++i];
+                else if (args[i] == "--shot" && i + 1 < args.Length) shotFile = args[++i];
             }
             Directory.CreateDirectory(dataDir);
             foreach (string d in new[] { "icons", "covers", "photos", "links", "thumbs" })
@@ -99,7 +99,7 @@ namespace DeskTiles
             port = port > 0 ? port : (cfg.port > 0 ? cfg.port : Brand.Port);
             flagPath = Path.Combine(dataDir, "icons.hidden");
             tbFlagPath = Path.Combine(dataDir, "taskbar.hidden");
-            if (shotFormat != null) { Application.EnableVisualStyles(); StartForm.Shot(shotFormat, testPick ?? "", Array.IndexOf(args, "--files") >= 0); return; }
+            if (shotFile != null) { Application.EnableVisualStyles(); StartForm.Shot(shotFile, testQuery ?? "", Array.IndexOf(args, "--files") >= 0); return; }
             if (startAll) { StartAll(); return; }
             bool own;
             Mutex m = new Mutex(true, "Lanvenia_" + port, out own);
